@@ -68,6 +68,7 @@ public sealed partial class PollingService
 
     private async Task LoopAsync(CancellationToken ct)
     {
+        await DangKyMaMayAsync(ct);
         await ThuHoiJobKetAsync(ct);
 
         while (!ct.IsCancellationRequested)
@@ -136,7 +137,7 @@ public sealed partial class PollingService
         try
         {
             var tt = await _dangKy.DangKyAsync(
-                _opt.MaMay, _opt.AgentId, _opt.StoreId, force: false, tenMay: null, ct: ct);
+                _opt.MaMay, _opt.AgentId, _opt.StoreId, datLamChinh: false, ghiChu: null, ct: ct);
             if (tt != null)
             {
                 LaMayInChinh = tt.LaChinh;

@@ -150,7 +150,7 @@ public sealed class NorneTraPrinter
                 var canh = Chuoi(o, "canNgang") switch { "giua" => SKTextAlign.Center, "phai" => SKTextAlign.Right, _ => SKTextAlign.Left };
                 float xc = canh switch { SKTextAlign.Center => x + w / 2, SKTextAlign.Right => x + w, _ => x };
                 cv.Save();
-                cv.ClipRect(SKRect.Create(x, y, w, h));
+                cv.ClipRect(SKRect.Create(x, y - font.Size / 2, w, h + font.Size / 2));   // dấu chồng (Ế, Ỗ) cao hơn ascent
                 for (int i = 0; i < dongs.Count; i++)
                     cv.DrawText(dongs[i], xc, y + dy + i * font.Spacing - font.Metrics.Ascent, canh, font, son);
                 cv.Restore();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Channels;
 using NinePrinterServer.Core.Models;
 using NinePrinterServer.Core.Printing;
@@ -70,11 +68,7 @@ public class InTests
         using var mt = new MoiTruong();
         mt.ChepMauPhieu();
         mt.Opt.MaxAttempts = 2;
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var congDong = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var id = await mt.ThemJobAsync("rptPhieuThanhToan", "127.0.0.1:" + congDong);
+        var id = await mt.ThemJobAsync("rptPhieuThanhToan", "127.0.0.1:" + MoiTruong.CongTrong());
 
         var xong = await ChayPollingAsync(mt, 2);
 

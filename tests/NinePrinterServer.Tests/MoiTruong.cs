@@ -59,6 +59,16 @@ public sealed class MoiTruong : IDisposable
         await cn.ExecuteAsync(sql, p);
     }
 
+    /// <summary>Một cổng loopback không ai nghe.</summary>
+    public static int CongTrong()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var cong = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return cong;
+    }
+
     public void Dispose()
     {
         _mayIn?.Dispose();

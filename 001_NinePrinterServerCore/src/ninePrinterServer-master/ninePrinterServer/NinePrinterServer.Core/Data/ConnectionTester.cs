@@ -64,7 +64,7 @@ public static class ConnectionTester
 
             var store = await LayStoreAsync(cn, storeId ?? "", timeoutSeconds, ct);
             var thieu = await LayObjectThieuAsync(cn, timeoutSeconds, ct);
-            int cho = await LaySoJobDangChoAsync(cn, timeoutSeconds, ct);
+            int cho = thieu.Contains(ObjectBatBuoc[0]) ? -1 : await LaySoJobDangChoAsync(cn, timeoutSeconds, ct);
 
             string thongDiep;
             if (thieu.Count == 0)

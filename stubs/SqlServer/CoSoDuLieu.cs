@@ -1,7 +1,6 @@
 // Bản thay thế SQL Server — phần dữ liệu: CSDL 9POS trên SQLite, các stored procedure mà các
 // repository gọi (viết bằng C#), và việc đổi câu T-SQL đơn giản sang SQLite.
 using System.Globalization;
-using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 

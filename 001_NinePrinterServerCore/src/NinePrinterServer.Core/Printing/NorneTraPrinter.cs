@@ -68,33 +68,23 @@ public sealed class NorneTraPrinter
             int rong = (int)Math.Round(rongMm * ChamMoiMm);
             if (rong > RongToiDa) { _k = ChamMoiMm * RongToiDa / rong; rong = RongToiDa; }
 
-            // Xếp chỗ: mỗi lần in một band = (band, dòng dữ liệu, số thứ tự, cao).
-            var lan = new List<(JsonElement band, JsonElement? dong, int stt, float cao)>();
+            // Xếp chỗ: mỗi lần in một band = (band, ngữ cảnh dòng dữ liệu, cao).
+            var lan = new List<(JsonElement band, NguCanh nc, float cao)>();
             foreach (var band in Mang(mau, "bang"))
             {
-                if (band.TryGetProperty("lap", out var lap) && band.GetProperty("loai").GetString() == "duLieu")
-                {
-                    int stt = 0;
-                    foreach (var dong in Dong(lap.GetString()!, Chuoi(band, "loc")))
-                    {
-                        var nc = new NguCanh(this, dong, ++stt);
-                        if (nc.Dung(Chuoi(band, "hien"))) lan.Add((band, dong, stt, CaoBand(band, nc)));
-                    }
-                }
-                else
-                {
-                    var nc = new NguCanh(this, null, 0);
-                    if (nc.Dung(Chuoi(band, "hien"))) lan.Add((band, null, 0, CaoBand(band, nc)));
-                }
+                var cacLan = band.TryGetProperty("lap", out var lap) && Chuoi(band, "loai") == "duLieu"
+                    ? Dong(lap.GetString()!, Chuoi(band, "loc")).Select((dong, i) => new NguCanh(this, dong, i + 1))
+                    : [new NguCanh(this, null, 0)];
+                foreach (var nc in cacLan)
+                    if (nc.Dung(Chuoi(band, "hien"))) lan.Add((band, nc, CaoBand(band, nc)));
             }
 
             var anh = new SKBitmap(rong, Math.Max(1, (int)Math.Ceiling(lan.Sum(l => l.cao))));
             using var cv = new SKCanvas(anh);
             cv.Clear(SKColors.White);
             float y = 0;
-            foreach (var (band, dong, stt, cao) in lan)
+            foreach (var (band, nc, cao) in lan)
             {
-                var nc = new NguCanh(this, dong, stt);
                 foreach (var o in Mang(band, "doiTuong"))
                     if (nc.Dung(Chuoi(o, "hien"))) VeDoiTuong(cv, o, nc, y);
                 y += cao;

@@ -31,7 +31,8 @@ public class HoTroTests
         var pathCu = Environment.GetEnvironmentVariable("PATH");
         Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(mt.ThuMuc, "lam-viec")).FullName;
         Environment.SetEnvironmentVariable("PATH", stub + ":" + pathCu);
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "9pos", "hotrotuxa.dat"));
+        var dauCai = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "9pos", "hotrotuxa.dat");
+        if (File.Exists(dauCai)) File.Delete(dauCai);
         try
         {
             Assert.False(RustDeskCaiDat.DaCai);

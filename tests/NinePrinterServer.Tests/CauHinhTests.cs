@@ -125,6 +125,10 @@ public class CauHinhTests
     [Fact]
     public void CongCauHinh_PassGate()
     {
+        // Pass mặc định không nằm sẵn trong chương trình: chỉ có khi biến môi trường đặt chúng.
+        Environment.SetEnvironmentVariable("NINEPOS_PS_PASS", null);
+        Assert.False(PassGate.Verify("9pos", ""));
+        Environment.SetEnvironmentVariable("NINEPOS_PS_PASS", "obsaren;9pos");
         Assert.True(PassGate.Verify("9pos", ""));
         Assert.True(PassGate.Verify("obsaren", ""));
         Assert.False(PassGate.Verify("sai", ""));

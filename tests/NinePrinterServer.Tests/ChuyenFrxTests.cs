@@ -83,6 +83,9 @@ public class ChuyenFrxTests
         Assert.Equal("cu", File.ReadAllText(Path.Combine(tm, "phieuThu.9rp")));
         MauIn.ChuyenMot(frx, tm, ghiDe: true);
         Assert.Equal(kq.Json, File.ReadAllText(Path.Combine(tm, "phieuThu.9rp")));
+
+        // Số thực từ 1e16 trở lên ghi dạng mũ.
+        Assert.Equal("-1.5e+16", JsonPy.SoThuc(-1.5e16));
     }
 
     [Fact]

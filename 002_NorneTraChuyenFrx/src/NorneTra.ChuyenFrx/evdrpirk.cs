@@ -162,6 +162,13 @@ public static class JsonPy
             // Tách phần định trị và số mũ, bỏ số 0 đứng đầu của mũ rồi đệm cho đủ 2 chữ số.
             var e = d.ToString("R", Inv).Replace("E", "e");
             int k = e.IndexOf('e');
+            if (k < 0)
+            {
+                // Dưới 1e17 "R" vẫn viết đủ chữ số, không có mũ: dựng dạng mũ từ chính dãy chữ số đó.
+                var so = e.TrimStart('-');
+                e = e[..^so.Length] + so[0] + ("." + so[1..].TrimEnd('0')).TrimEnd('.') + "e+" + (so.Length - 1);
+                k = e.IndexOf('e');
+            }
             var pt = e[..k];
             var m = e[(k + 1)..];
             char dau = m[0] == '-' ? '-' : '+';
@@ -173,7 +180,7 @@ public static class JsonPy
         {
             s = d.ToString("R", Inv);
             // "R" có thể ra dạng mũ (như 1E+15) cả trong khoảng này, nên đổi sang viết thập phân đầy đủ.
-            if (s.IndexOf('E') >= 0) s = ((decimal)d).ToString(Inv);
+            if (s.IndexOf('E') >= 0) s = decimal.Parse(s, NumberStyles.Float, Inv).ToString(Inv);
             if (s.IndexOf('.') < 0) s += ".0";
         }
         return s;

@@ -5,12 +5,14 @@ namespace NinePrinterServer.Core.Security;
 
 /// <summary>
 /// Cổng truy cập màn cấu hình — chỉ lưu HASH pass trong agent.json (không ghi plain xuống đĩa).
-/// Khi chưa đặt hash, chấp nhận pass mặc định.
+/// Khi chưa đặt hash, chấp nhận pass mặc định đặt trong biến môi trường NINEPOS_PS_PASS.
 /// </summary>
 public static class PassGate
 {
-    // Pass mặc định khi chưa đặt hash.
-    private static readonly string[] Defaults = { "obsaren", "9pos" };
+    // Pass mặc định khi chưa đặt hash: biến môi trường NINEPOS_PS_PASS (cách nhau bởi ';'), không ghi sẵn
+    // trong chương trình; không đặt biến thì không có pass mặc định.
+    private static string[] Defaults =>
+        (Environment.GetEnvironmentVariable("NINEPOS_PS_PASS") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries);
 
     public static string Hash(string pass) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(pass ?? "")));
 

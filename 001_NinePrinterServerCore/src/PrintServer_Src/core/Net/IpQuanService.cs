@@ -23,6 +23,7 @@ public sealed class IpQuanService : IDisposable
     private int _soLanThatBai;
     private DateTime _batDauMatKetNoi = DateTime.MinValue, _lanBaoMatKetNoi = DateTime.MinValue;
     private Timer? _watchdog;
+    private readonly object _khoaCanh = new();   // chó gác và Stop không chạy đan xen
     public event Action<string>? Log;
     public event Action? DaCapNhat;
 
@@ -93,20 +94,23 @@ public sealed class IpQuanService : IDisposable
     {
         try
         {
-            if (_cts == null || _cts.IsCancellationRequested) return;
-            var chetHan = _vong?.IsCompleted ?? true;
-            var treTre = (DateTime.Now - _nhipCuoi).TotalSeconds > _opt.IpWatchdogGiay;
-            if (!chetHan && !treTre) return;
+            lock (_khoaCanh)
+            {
+                if (_cts == null || _cts.IsCancellationRequested) return;
+                var chetHan = _vong?.IsCompleted ?? true;
+                var treTre = (DateTime.Now - _nhipCuoi).TotalSeconds > _opt.IpWatchdogGiay;
+                if (!chetHan && !treTre) return;
 
-            Log?.Invoke(chetHan
-                ? "Vòng theo dõi IP đã dừng bất thường — đang dựng lại."
-                : $"Vòng theo dõi IP không có nhịp quá {_opt.IpWatchdogGiay}s — đang dựng lại.");
-            var ctsCu = _cts;
-            _cts = new CancellationTokenSource();
-            _nhipCuoi = DateTime.Now;
-            _soLanThatBai = 0;
-            _vong = Task.Run(() => VongLapAsync(_cts.Token));
-            try { ctsCu.Cancel(); ctsCu.Dispose(); } catch { }
+                Log?.Invoke(chetHan
+                    ? "Vòng theo dõi IP đã dừng bất thường — đang dựng lại."
+                    : $"Vòng theo dõi IP không có nhịp quá {_opt.IpWatchdogGiay}s — đang dựng lại.");
+                var ctsCu = _cts;
+                _cts = new CancellationTokenSource();
+                _nhipCuoi = DateTime.Now;
+                _soLanThatBai = 0;
+                _vong = Task.Run(() => VongLapAsync(_cts.Token));
+                try { ctsCu.Cancel(); ctsCu.Dispose(); } catch { }
+            }
         }
         catch { /* đã là phòng hờ — tự nó không được phép mang tiếng lỗi */ }
     }
@@ -118,7 +122,7 @@ public sealed class IpQuanService : IDisposable
         NetworkChange.NetworkAddressChanged   -= MangDoi;
         NetworkChange.NetworkAvailabilityChanged -= MangKhaDung;
         try { SystemEvents.PowerModeChanged -= MayThucDay; } catch { }
-        try { _cts?.Cancel(); } catch { }
+        lock (_khoaCanh) { try { _cts?.Cancel(); } catch { } }
         // KHÔNG Dispose ở đây — VongLapAsync có thể còn dùng
     }
 
@@ -230,7 +234,7 @@ public sealed class IpQuanService : IDisposable
         {
             // Dò IP
             var ip = await DoIpAsync(ct);
-            if (ct.IsCancellationRequested) return;
+            ct.ThrowIfCancellationRequested();   // hết hạn giờ mỗi lần ⇒ tính là một lần thất bại
 
             bool quaHanLamTuoi = DateTime.Now - _lanGoiSql >= TimeSpan.FromHours(Math.Max(1, _opt.IpLamTuoiGio));
             bool ipDoi = ip != null && !string.Equals(ip, _ipLanTruoc, StringComparison.Ordinal);

@@ -65,7 +65,7 @@ public static class ConfigStore
     }
 
     /// <summary>
-    /// Lý do agent.json đang không đọc được (vd: sai cú pháp).
+    /// Lý do agent.json đang không đọc được (vd: sai cú pháp) hoặc không ghi lại được.
     /// </summary>
     public static string? LoiDocGanNhat { get; private set; }
 
@@ -90,7 +90,11 @@ public static class ConfigStore
 
         if (sua && !hong)
         {
-            try { Save(path, opt); } catch { }
+            try { Save(path, opt); }
+            catch (Exception ex)
+            {
+                LoiDocGanNhat = "Không ghi được agent.json — mã máy/cấu hình vừa sinh sẽ bị sinh lại ở lần chạy sau. Lỗi: " + ex.Message;
+            }
         }
         return opt;
     }

@@ -205,12 +205,12 @@ public static class JsonPy
         BigInteger chu;
         int ex;
         if (mu == 0) { chu = frac; ex = -1074; }
-        else { chu = frac | ((long)1 << 52); ex = mu - (1023 + 52); }
+        else { chu = frac | (1L << 52); ex = mu - (1023 + 52); }
 
         if (ex >= 0) return x;   // đã nguyên
         var chia = BigInteger.One << (-ex);
         var q = BigInteger.DivRem(chu * BigInteger.Pow(10, n), chia, out var phanDu);
-        int cmp = ((phanDu * 2)).CompareTo(chia);
+        int cmp = (phanDu * 2).CompareTo(chia);
         if (cmp > 0 || (cmp == 0 && !q.IsEven)) q += 1;   // hoà → chẵn, không phải hướng 0
         var s = q.ToString(Inv);
         if (n > 0)

@@ -20,46 +20,46 @@ internal sealed class NguCanhFrx(PhienChuyen p, BangTen totals, BangTen @params,
 
     public string DuongDan(string tham)
     {
-        var giu = tham.Trim();
-        if (giu.StartsWith("[", StringComparison.Ordinal) && giu.EndsWith("]", StringComparison.Ordinal) && giu.Length >= 2) giu = PhienChuyen.Cat1(giu).Trim();
-        if (giu == "Row#") return "@stt";
-        if (giu == "Date") return "@bayGio";
-        if (giu == "Page#") return "@trang";
-        if (giu == "TotalPages#") return "@tongTrang";
-        if (giu.IndexOf('.') is int c and >= 0) return DuongDanCham(giu, c);
+        var ten = tham.Trim();
+        if (ten.StartsWith("[", StringComparison.Ordinal) && ten.EndsWith("]", StringComparison.Ordinal) && ten.Length >= 2) ten = PhienChuyen.Cat1(ten).Trim();
+        if (ten == "Row#") return "@stt";
+        if (ten == "Date") return "@bayGio";
+        if (ten == "Page#") return "@trang";
+        if (ten == "TotalPages#") return "@tongTrang";
+        if (ten.IndexOf('.') is int c and >= 0) return DuongDanCham(ten, c);
         var canKhoa = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var k in totals.Khoa.Concat(@params.Khoa)) canKhoa[k.ToLowerInvariant()] = k;
-        if (canKhoa.TryGetValue(giu.ToLowerInvariant(), out var goc)) giu = goc;
-        if (totals.Co(giu))
+        if (canKhoa.TryGetValue(ten.ToLowerInvariant(), out var goc)) ten = goc;
+        if (totals.Co(ten))
         {
-            var v = totals.GiaTri[giu];
+            var v = totals.GiaTri[ten];
             return v is Func<NguCanhFrx, string> lam ? lam(this) : (string)v!;
         }
-        if (@params.Co(giu))
+        if (@params.Co(ten))
         {
-            if (_dang.Contains(giu)) return "0";
-            _dang.Add(giu);
-            try { var dVu = SoHoc((string)@params.GiaTri[giu]!); if (dVu is null) p.CanhBao.Add("tham số " + giu + " chưa dịch: " + PhienChuyen.Dau((string)@params.GiaTri[giu]!, 80)); return dVu ?? giu; }
-            finally { _dang.Remove(giu); }
+            if (_dang.Contains(ten)) return "0";
+            _dang.Add(ten);
+            try { var dich = SoHoc((string)@params.GiaTri[ten]!); if (dich is null) p.CanhBao.Add("tham số " + ten + " chưa dịch: " + PhienChuyen.Dau((string)@params.GiaTri[ten]!, 80)); return dich ?? ten; }
+            finally { _dang.Remove(ten); }
         }
-        return giu;
+        return ten;
     }
     private string DuongDanCham(string a, int at)
     {
-        var bind = a[..at];
-        var tt = a[(at + 1)..];
-        var bp = bind.ToLowerInvariant();
-        if (bp == "table1" && tt.ToLowerInvariant() == "qr")
+        var nguon = a[..at];
+        var cot = a[(at + 1)..];
+        var nguonThuong = nguon.ToLowerInvariant();
+        if (nguonThuong == "table1" && cot.ToLowerInvariant() == "qr")
         {
             p.QrTable1 = true;
             return "@qr";
         }
-        if (Lap is { Length: > 0 } && Table1Tu(bp)) return tt;
+        if (Lap is { Length: > 0 } && LaNguonLap(nguonThuong)) return cot;
         return a;
     }
 
     /// <summary>Nguồn dữ liệu có phải nguồn của band đang lặp? "dataphieu" và "dt_info" được coi là cùng một nguồn.</summary>
-    private bool Table1Tu(string bp) => bp == Lap!.ToLowerInvariant() || ((bp == "dataphieu" || bp == "dt_info") && (Lap.ToLowerInvariant() == "dataphieu" || Lap.ToLowerInvariant() == "dt_info"));
+    private bool LaNguonLap(string nguonThuong) => nguonThuong == Lap!.ToLowerInvariant() || ((nguonThuong == "dataphieu" || nguonThuong == "dt_info") && (Lap.ToLowerInvariant() == "dataphieu" || Lap.ToLowerInvariant() == "dt_info"));
 
     public string? GiaTri(string expr)
     {
@@ -83,20 +83,20 @@ internal sealed class NguCanhFrx(PhienChuyen p, BangTen totals, BangTen @params,
                 if (sauNhay) continue;
                 if (k is '(' or '[') { sauNgoac++; continue; } if (k is ')' or ']') { sauNgoac--; continue; }
                 if (sauNgoac != 0 || string.CompareOrdinal(e, i, pt, 0, 2) != 0) continue;
-                var traI = Logic(e[..i]);
-                var traT = Logic(e[(i + 2)..]);
-                return traI is null || traT is null ? null : $"({ten} {PhienChuyen.Bao(traI)} {PhienChuyen.Bao(traT)})";
+                var veTrai = Logic(e[..i]);
+                var vePhai = Logic(e[(i + 2)..]);
+                return veTrai is null || vePhai is null ? null : $"({ten} {PhienChuyen.Bao(veTrai)} {PhienChuyen.Bao(vePhai)})";
             }
         }
-        var mSS = PhienChuyen.KhopNhom(e, @"(.+?)\s*(==|!=|>=|<=|>|<)\s*(.+)");
-        if (mSS.Success)
+        var soSanh = PhienChuyen.KhopNhom(e, @"(.+?)\s*(==|!=|>=|<=|>|<)\s*(.+)");
+        if (soSanh.Success)
         {
-            var traI = SoHoc(mSS.Groups[1].Value);
-            var rVu = mSS.Groups[3].Value.Trim();
+            var veTrai = SoHoc(soSanh.Groups[1].Value);
+            var chuoiPhai = soSanh.Groups[3].Value.Trim();
             // Vế phải là chuỗi trong nháy kép thì giữ nguyên, không dịch như biểu thức số học.
-            var traT = rVu.StartsWith("\"", StringComparison.Ordinal) ? rVu : SoHoc(mSS.Groups[3].Value);
-            var ten = mSS.Groups[2].Value switch { "==" => "eq", "!=" => "ne", ">=" => "gte", "<=" => "lte", ">" => "gt", _ => "lt" };
-            return traI is null || traT is null ? null : $"({ten} {PhienChuyen.Bao(traI)} {PhienChuyen.Bao(traT)})";
+            var vePhai = chuoiPhai.StartsWith("\"", StringComparison.Ordinal) ? chuoiPhai : SoHoc(soSanh.Groups[3].Value);
+            var ten = soSanh.Groups[2].Value switch { "==" => "eq", "!=" => "ne", ">=" => "gte", "<=" => "lte", ">" => "gt", _ => "lt" };
+            return veTrai is null || vePhai is null ? null : $"({ten} {PhienChuyen.Bao(veTrai)} {PhienChuyen.Bao(vePhai)})";
         }
         return SoHoc(e);
     }
@@ -110,32 +110,32 @@ internal sealed class NguCanhFrx(PhienChuyen p, BangTen totals, BangTen @params,
             int dauHai = PhienChuyen.TimNgoai(e, ':', dauHoi + 1);
             if (dauHai > 0)
             {
-                var dk = Logic(e[..dauHoi]); var dVu = SoHoc(e[(dauHoi + 1)..dauHai]); var kh = SoHoc(e[(dauHai + 1)..]);
-                return dk is null || dVu is null || kh is null ? null : $"(neu {PhienChuyen.Bao(dk)} {PhienChuyen.Bao(dVu)} {PhienChuyen.Bao(kh)})";
+                var dk = Logic(e[..dauHoi]); var neuDung = SoHoc(e[(dauHoi + 1)..dauHai]); var neuSai = SoHoc(e[(dauHai + 1)..]);
+                return dk is null || neuDung is null || neuSai is null ? null : $"(neu {PhienChuyen.Bao(dk)} {PhienChuyen.Bao(neuDung)} {PhienChuyen.Bao(neuSai)})";
             }
         }
-        foreach (var tPhep in new[] { "+-", "*/" })
+        foreach (var phep in new[] { "+-", "*/" })
         {
-            int sauNgoac = 0, xa = -1; bool sauNhay = false;
+            int sauNgoac = 0, viTri = -1; bool sauNhay = false;
             for (int i = e.Length - 1; i >= 0; i--)
             {
                 char k = e[i];
                 if (k == '"') sauNhay = !sauNhay;     // toán tử nằm trong chuỗi không tính
                 if (sauNhay) continue;
                 if (k is ')' or ']') { sauNgoac++; continue; } if (k is '(' or '[') { sauNgoac--; continue; }   // chỉ xét toán tử ngoài ngoặc
-                if (sauNgoac == 0 && tPhep.IndexOf(k) >= 0 && i > 0) { xa = i; break; }       // "i > 0": dấu ở đầu là dấu của số, không phải phép toán
+                if (sauNgoac == 0 && phep.IndexOf(k) >= 0 && i > 0) { viTri = i; break; }       // "i > 0": dấu ở đầu là dấu của số, không phải phép toán
             }
-            if (xa > 0)
+            if (viTri > 0)
             {
-                var traI = SoHoc(e[..xa]); var traT = SoHoc(e[(xa + 1)..]);
-                if (traI is null || traT is null) return null;
-                var ten = e[xa] switch { '+' => "cong", '-' => "tru", '*' => "nhan", _ => "chia" };
-                return $"({ten} {PhienChuyen.Bao(traI)} {PhienChuyen.Bao(traT)})";
+                var veTrai = SoHoc(e[..viTri]); var vePhai = SoHoc(e[(viTri + 1)..]);
+                if (veTrai is null || vePhai is null) return null;
+                var ten = e[viTri] switch { '+' => "cong", '-' => "tru", '*' => "nhan", _ => "chia" };
+                return $"({ten} {PhienChuyen.Bao(veTrai)} {PhienChuyen.Bao(vePhai)})";
             }
         }
         if (PhienChuyen.Khop(e, @"-?\d+(\.\d+)?")) return e;
         if (PhienChuyen.Khop(e, "\\[[^\\[\\]]+\\]")) return DuongDan(e);
-        var nM = PhienChuyen.KhopNhom(e, @"\[(.*)\]", RegexOptions.Singleline); if (nM.Success) return SoHoc(nM.Groups[1].Value);
+        var trongNgoac = PhienChuyen.KhopNhom(e, @"\[(.*)\]", RegexOptions.Singleline); if (trongNgoac.Success) return SoHoc(trongNgoac.Groups[1].Value);
         if (PhienChuyen.Khop(e, "[A-Za-z_][\\w]*(\\.[\\w]+)?")) return DuongDan(e);
         return null;
     }

@@ -217,7 +217,7 @@ internal sealed class PhienChuyen
     /// <summary>Ảnh PNG giữ nguyên; định dạng khác giải mã qua <see cref="BoChuyenFrx.GiaiMaAnhKhac"/> rồi mã hoá lại PNG.</summary>
     private static byte[]? Png(byte[] b)
     {
-        if (b.Length > 8 && b[0] == 0x89 && b[1] == (byte)'P' && b[2] == (byte)'N' && b[3] == (byte)'G') return b;
+        if (b.Length > 8 && b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G') return b;
         var a = BoChuyenFrx.GiaiMaAnhKhac?.Invoke(b);
         if (a is null) return null;
         using var ms = new MemoryStream();

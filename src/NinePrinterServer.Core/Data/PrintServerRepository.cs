@@ -29,7 +29,7 @@ public sealed class PrintServerRepository
         // thi dung nguyen ban.
         try
         {
-            var b = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connectionString)
+            var b = new SqlConnectionStringBuilder(connectionString)
             {
                 ConnectTimeout = Math.Max(2, connectTimeoutGiay),
             };

@@ -225,8 +225,8 @@ public sealed class RustDeskCaiDat
         var exe = DuongDanExe;
         var (_, ra) = await ChayLenhAsync(exe, new[] { "--option", "custom-rendezvous-server" }, 30000, ct);
         var mayChu = DongCuoi(ra);
-        var (_, rak) = await ChayLenhAsync(exe, new[] { "--option", "key" }, 30000, ct);
-        var key = DongCuoi(rak);
+        var (_, raKey) = await ChayLenhAsync(exe, new[] { "--option", "key" }, 30000, ct);
+        var key = DongCuoi(raKey);
         return string.Equals(mayChu, _mayChu, StringComparison.OrdinalIgnoreCase)
             && string.Equals(key, _key, StringComparison.Ordinal);
     }
@@ -325,21 +325,21 @@ public sealed class RustDeskCaiDat
         using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         var tong = resp.Content.Headers.ContentLength ?? 0;
-        await using var hoAc = await resp.Content.ReadAsStreamAsync(ct);
-        await using (var ram = File.Create(tep))
+        await using var luongTai = await resp.Content.ReadAsStreamAsync(ct);
+        await using (var tepGhi = File.Create(tep))
         {
             var dem = 0L;
-            var dem10 = 10;     // báo mỗi 10%
-            var bo = new byte[81920];
+            var mocBao = 10;     // báo mỗi 10%
+            var boDem = new byte[81920];
             int n;
-            while ((n = await hoAc.ReadAsync(bo, ct)) > 0)
+            while ((n = await luongTai.ReadAsync(boDem, ct)) > 0)
             {
-                await ram.WriteAsync(bo.AsMemory(0, n), ct);
+                await tepGhi.WriteAsync(boDem.AsMemory(0, n), ct);
                 dem += n;
-                if (tong > 0 && dem * 100 / tong >= dem10)
+                if (tong > 0 && dem * 100 / tong >= mocBao)
                 {
                     _log.Report($"Đã tải {dem * 100 / tong}%  ({dem / 1048576.0:0.0} / {tong / 1048576.0:0.0} MB)");
-                    dem10 = (int)(dem * 100 / tong / 10 + 1) * 10;
+                    mocBao = (int)(dem * 100 / tong / 10 + 1) * 10;
                 }
             }
             if (dem < 1000000) throw new InvalidOperationException($"File tải về quá nhỏ ({dem} byte), không phải bộ cài.");

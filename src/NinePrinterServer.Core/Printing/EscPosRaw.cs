@@ -113,7 +113,7 @@ public static class EscPosRaw
             for (int i = 0; i < n; i++)
             {
                 var b = i == n - 1 ? banCuoi : data; // chỉ bản cuối gắn lệnh cuối
-                EscPosRaw.KetQua kq = kieu == Kieu.Ip
+                KetQua kq = kieu == Kieu.Ip
                     ? await GuiIpAsync(dich, b, msKetNoi, msGui, ct).ConfigureAwait(false)
                     : await Task.Run(() => GuiMayInWindows(dich, b, tenTaiLieu), ct).ConfigureAwait(false);
                 if (!kq.Ok)
@@ -173,13 +173,13 @@ public static class EscPosRaw
         {
             return new(false, $"gửi dữ liệu tới {ip}:{cong} quá lâu — máy in có thể đang kẹt giấy");
         }
-        catch (SocketException co)
+        catch (SocketException ex)
         {
-            return new(false, $"{ip}:{cong} — {co.SocketErrorCode}");
+            return new(false, $"{ip}:{cong} — {ex.SocketErrorCode}");
         }
-        catch (Exception co)
+        catch (Exception ex)
         {
-            return new(false, $"{ip}:{cong} — {co.Message}");
+            return new(false, $"{ip}:{cong} — {ex.Message}");
         }
     }
 
@@ -207,7 +207,7 @@ public static class EscPosRaw
             pOutputFile = null, pDatatype = "RAW" };
 
         bool docMo = false, trangMo = false, xong = false;
-        IntPtr bo = IntPtr.Zero;
+        IntPtr boDem = IntPtr.Zero;
         try
         {
             if (!StartDocPrinter(h, 1, ref di))
@@ -218,29 +218,29 @@ public static class EscPosRaw
                 return new(false, $"\"{tenMayIn}\" không mở được trang in — {LoiHeDieuHanh()}");
             trangMo = true;
 
-            bo = Marshal.AllocHGlobal(data.Length);
-            Marshal.Copy(data, 0, bo, data.Length);
+            boDem = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, boDem, data.Length);
 
             int daGui = 0;
             while (daGui < data.Length)
             {
-                if (!WritePrinter(h, IntPtr.Add(bo, daGui), data.Length - daGui, out int da))
+                if (!WritePrinter(h, IntPtr.Add(boDem, daGui), data.Length - daGui, out int soGhi))
                     return new(false, $"\"{tenMayIn}\" ghi lỗi ở byte {daGui}/{data.Length} — {LoiHeDieuHanh()}");
-                if (da <= 0)
+                if (soGhi <= 0)
                     // Driver trả 0 mà không báo lỗi → ghi tiếp chỉ là vòng lặp chết.
                     return new(false, $"\"{tenMayIn}\" nhận 0 byte ở {daGui}/{data.Length} — máy in có thể đang kẹt giấy hoặc tắt");
-                daGui += da;
+                daGui += soGhi;
             }
             xong = true;
             return new(true, tenMayIn);
         }
-        catch (Exception co)
+        catch (Exception ex)
         {
-            return new(false, $"\"{tenMayIn}\" — {co.Message}");
+            return new(false, $"\"{tenMayIn}\" — {ex.Message}");
         }
         finally
         {
-            if (bo != IntPtr.Zero) Marshal.FreeHGlobal(bo);
+            if (boDem != IntPtr.Zero) Marshal.FreeHGlobal(boDem);
             // In hỏng giữa chừng → AbortPrinter để spooler bỏ lệnh dở dang; xong trọn vẹn mới EndPage/EndDoc.
             if (docMo && !xong) AbortPrinter(h);
             else { if (trangMo) EndPagePrinter(h); if (docMo) EndDocPrinter(h); }

@@ -70,7 +70,7 @@ public static class MauIn
     static MauIn()
     {
         // Cho NorneTra.ChuyenFrx giải mã ảnh bằng Windows nếu chưa có bộ giải mã nào được gắn.
-        NorneTra.ChuyenFrx.BoChuyenFrx.GiaiMaAnhKhac ??= AnhWindows.GiaiMa;
+        BoChuyenFrx.GiaiMaAnhKhac ??= AnhWindows.GiaiMa;
     }
 
     /// <summary>Thư mục mẫu gốc thực tế (mau-9report-goc cạnh chương trình).</summary>
@@ -88,21 +88,21 @@ public static class MauIn
     public static string ChonMau(string mauPhieuIn, AgentOptions opt, out string? ghiChu)
     {
         ghiChu = null;
-        var maucanChon = (mauPhieuIn ?? "").Trim();
-        if (maucanChon.Length == 0)
+        var mauCanChon = (mauPhieuIn ?? "").Trim();
+        if (mauCanChon.Length == 0)
             throw new InvalidOperationException(
                 "Job không ghi mẫu in (MauPhieuIn rỗng).");
 
         // Job ghi đường dẫn tuyệt đối → tìm trong thư mục của đường dẫn đó.
         string? thuMucJob = null;
-        if (Path.IsPathRooted(maucanChon))
+        if (Path.IsPathRooted(mauCanChon))
         {
-            thuMucJob = Path.GetDirectoryName(maucanChon);
+            thuMucJob = Path.GetDirectoryName(mauCanChon);
         }
 
         // Không có thư mục riêng → dùng thư mục mẫu trong cấu hình.
         var thuMucCan = thuMucJob ?? opt.TemplateDirThucTe;
-        var tenFile = Path.GetFileName(maucanChon);
+        var tenFile = Path.GetFileName(mauCanChon);
         var coSo = Path.GetFileNameWithoutExtension(tenFile);
 
         // Áp ánh xạ DoiMau9Report trước; ánh xạ không có tệp thì ghi chú để log.
@@ -193,8 +193,8 @@ public static class MauIn
         var diaChi9rp = Path.Combine(thuMucMau, coSo + ".9rp");
         if (!ghiDe && File.Exists(diaChi9rp))
             throw new IOException(coSo + ".9rp đã có — không ghi đè.");
-        var (ten, chuoiGoi) = ThongTinChuan(coSo);
-        var kq = BoChuyenFrx.ChuyenTep(duongDanFrx, ten, chuoiGoi);
+        var (ten, duLieuMau) = ThongTinChuan(coSo);
+        var kq = BoChuyenFrx.ChuyenTep(duongDanFrx, ten, duLieuMau);
         Directory.CreateDirectory(thuMucMau);
         GhiAnToan(diaChi9rp, kq.Json);
         return kq;
@@ -202,7 +202,7 @@ public static class MauIn
 
     /// <summary>Tên + tệp dữ liệu mẫu: lấy "ten" và "duLieuMau" từ .9rp gốc cùng tên nếu có;
     /// không có thì dùng tên cơ sở và <see cref="DuLieuMauGoiY"/>.</summary>
-    internal static (string ten, string chuoigoi) ThongTinChuan(string coSo)
+    internal static (string ten, string duLieuMau) ThongTinChuan(string coSo)
     {
         try
         {
@@ -214,10 +214,10 @@ public static class MauIn
                 string? tenGoc = goc.TryGetProperty("ten", out var te) && te.ValueKind == JsonValueKind.String
                     ? te.GetString()
                     : null;
-                string? chuoiGoi = goc.TryGetProperty("duLieuMau", out var dm) && dm.ValueKind == JsonValueKind.String
+                string? duLieuMau = goc.TryGetProperty("duLieuMau", out var dm) && dm.ValueKind == JsonValueKind.String
                     ? dm.GetString()
                     : null;
-                return (string.IsNullOrWhiteSpace(tenGoc) ? coSo : tenGoc!, chuoiGoi ?? DuLieuMauGoiY(coSo));
+                return (string.IsNullOrWhiteSpace(tenGoc) ? coSo : tenGoc!, duLieuMau ?? DuLieuMauGoiY(coSo));
             }
         }
         catch { /* rơi về fallback */ }
@@ -272,23 +272,23 @@ public static class MauIn
         soCapNhat = 0;
         try
         {
-            var gốcTM = ThuMucGocThucTe;
-            if (!Directory.Exists(gốcTM) || string.IsNullOrWhiteSpace(thuMucMau)) return 0;
+            var thuMucGoc = ThuMucGocThucTe;
+            if (!Directory.Exists(thuMucGoc) || string.IsNullOrWhiteSpace(thuMucMau)) return 0;
             // Thư mục đích chính là thư mục gốc → không chép.
-            if (string.Equals(Path.GetFullPath(gốcTM).TrimEnd('\\', '/'), Path.GetFullPath(thuMucMau).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Path.GetFullPath(thuMucGoc).TrimEnd('\\', '/'), Path.GetFullPath(thuMucMau).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 return 0;
 
             // Tệp ghi nhớ: ánh xạ tên tệp gốc → hash (SHA-256) sau lần đồng bộ trước.
-            var taptin = Path.Combine(thuMucMau, TepGhiNhoGoc);
-            var baming = DocBangHash(taptin);
-            var banOdinh = DocBangHashCu(Path.Combine(gốcTM, TepBanGocCu));
-            var frxChuan = DocBangHashCu(Path.Combine(gốcTM, TepFrxChuan));
+            var tepGhiNho = Path.Combine(thuMucMau, TepGhiNhoGoc);
+            var ghiNho = DocBangHash(tepGhiNho);
+            var banChuanCu = DocBangHashCu(Path.Combine(thuMucGoc, TepBanGocCu));
+            var frxChuan = DocBangHashCu(Path.Combine(thuMucGoc, TepFrxChuan));
             bool biDoiGhiNho = false;
 
             // Thư mục mẫu gốc không giữ .9rp theo tên cũ.
             foreach (var tenCu in TenCu.Keys)
             {
-                var gocCu = Path.Combine(gốcTM, tenCu + ".9rp");
+                var gocCu = Path.Combine(thuMucGoc, tenCu + ".9rp");
                 if (File.Exists(gocCu))
                 {
                     try { File.Delete(gocCu); } catch { /* bỏ qua */ }
@@ -300,11 +300,11 @@ public static class MauIn
             if (opt != null)
                 foreach (var cap in opt.DoiMau9Report)
                 {
-                    var boQua = Path.GetFileNameWithoutExtension((cap.Key ?? "").Trim());
-                    var dangDung = Path.GetFileNameWithoutExtension((cap.Value ?? "").Trim());
-                    if (TenCu.TryGetValue(dangDung, out var mo) && string.Equals(mo, boQua, StringComparison.OrdinalIgnoreCase)
-                        && File.Exists(Path.Combine(thuMucMau, dangDung + ".9rp")))
-                        mauCoSua.Add(mo);
+                    var khoa = Path.GetFileNameWithoutExtension((cap.Key ?? "").Trim());
+                    var giaTri = Path.GetFileNameWithoutExtension((cap.Value ?? "").Trim());
+                    if (TenCu.TryGetValue(giaTri, out var moi) && string.Equals(moi, khoa, StringComparison.OrdinalIgnoreCase)
+                        && File.Exists(Path.Combine(thuMucMau, giaTri + ".9rp")))
+                        mauCoSua.Add(moi);
                 }
             var mauDoiMau = TenMauDoiMau(opt);
             foreach (var cap in TenCu)                 // cap.Key = tên cũ, cap.Value = tên mới
@@ -316,9 +316,9 @@ public static class MauIn
                 {
                     if (!File.Exists(oCu)) continue;
                     var hashCu = Hash(oCu);
-                    var daGhiNho = baming.TryGetValue(cu9rp, out var hashG) && hashG == hashCu;
+                    var daGhiNho = ghiNho.TryGetValue(cu9rp, out var hashGhiNho) && hashGhiNho == hashCu;
                     // Bản cũ đã bị sửa (không khớp ghi nhớ lẫn bản chuẩn cũ) → giữ nội dung dưới tên mới.
-                    if (!(daGhiNho || (banOdinh.TryGetValue(cu9rp, out var ho) && ho.Contains(hashCu))))
+                    if (!(daGhiNho || (banChuanCu.TryGetValue(cu9rp, out var banCu) && banCu.Contains(hashCu))))
                     {
                         if (File.Exists(oMoi)) continue;
                         File.Copy(oCu, oMoi, overwrite: false);
@@ -327,65 +327,61 @@ public static class MauIn
                     // Cất tệp tên cũ, trừ khi DoiMau9Report còn dùng nó.
                     if (opt != null && !mauDoiMau.Contains(cap.Key))
                     {
-                        var doiVeMau9Report = Path.Combine(thuMucMau, ThuMucTenCu);
-                        Directory.CreateDirectory(doiVeMau9Report);
-                        var dichDes = Path.Combine(doiVeMau9Report, cu9rp);
-                        if (File.Exists(dichDes)) dichDes = Path.Combine(doiVeMau9Report, $"{cap.Key}-{DateTime.Now:yyyyMMdd-HHmmss}.9rp");
-                        File.Move(oCu, dichDes, overwrite: false);
-                        if (baming.Remove(cu9rp)) biDoiGhiNho = true;          // tệp tên cũ đã cất → quên ghi nhớ
+                        var thuMucCat = Path.Combine(thuMucMau, ThuMucTenCu);
+                        Directory.CreateDirectory(thuMucCat);
+                        var noiCat = Path.Combine(thuMucCat, cu9rp);
+                        if (File.Exists(noiCat)) noiCat = Path.Combine(thuMucCat, $"{cap.Key}-{DateTime.Now:yyyyMMdd-HHmmss}.9rp");
+                        File.Move(oCu, noiCat, overwrite: false);
+                        if (ghiNho.Remove(cu9rp)) biDoiGhiNho = true;          // tệp tên cũ đã cất → quên ghi nhớ
                     }
                 }
                 catch { /* bỏ qua một mẫu: không làm PrinterServer hỏng vì mẫu gốc */ }
             }
 
-            foreach (var cap in new[] {
-                (Nguon: gốcTM, muc: thuMucMau, moi: "*.9rp", tien: ""), (Nguon: Path.Combine(gốcTM, "du-lieu-mau"), muc: Path.Combine(thuMucMau, "du-lieu-mau"), moi: "*.json", tien: "du-lieu-mau/") })
+            foreach (var (thuMucNguon, thuMucDich, mauTep, tien) in new[] {
+                (thuMucGoc, thuMucMau, "*.9rp", ""), (Path.Combine(thuMucGoc, "du-lieu-mau"), Path.Combine(thuMucMau, "du-lieu-mau"), "*.json", "du-lieu-mau/") })
             {
-                var thuMucNguon = cap.Nguon;
-                var muc = cap.muc;
-                var moi = cap.moi;
-                var tien = cap.tien;
                 if (!Directory.Exists(thuMucNguon)) continue;
-                foreach (var nguon in Directory.GetFiles(thuMucNguon, moi))
+                foreach (var nguon in Directory.GetFiles(thuMucNguon, mauTep))
                 {
-                    var daTen = Path.GetFileName(nguon);
-                    if (string.Equals(daTen, TepBanGocCu, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(daTen, TepFrxChuan, StringComparison.OrdinalIgnoreCase)) continue;   // khai báo, không phải bản chép
+                    var tenTep = Path.GetFileName(nguon);
+                    if (string.Equals(tenTep, TepBanGocCu, StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(tenTep, TepFrxChuan, StringComparison.OrdinalIgnoreCase)) continue;   // khai báo, không phải bản chép
                     // .9rp tên cũ không chép ra đích.
-                    if (tien.Length == 0 && TenCu.ContainsKey(Path.GetFileNameWithoutExtension(daTen))) continue;
-                    var dich = Path.Combine(muc, daTen);
-                    var khoa = tien + daTen;
+                    if (tien.Length == 0 && TenCu.ContainsKey(Path.GetFileNameWithoutExtension(tenTep))) continue;
+                    var dich = Path.Combine(thuMucDich, tenTep);
+                    var khoa = tien + tenTep;
                     try
                     {
                         var hashGoc = Hash(nguon);
                         if (!File.Exists(dich))
                         {
                             // .frx cùng tên đã bị sửa → không chép .9rp gốc (trừ mẫu trong mauCoSua).
-                            if (tien.Length == 0 && !mauCoSua.Contains(Path.GetFileNameWithoutExtension(daTen)) && FrxDaSua(muc, daTen, frxChuan)) continue;
-                            Directory.CreateDirectory(muc);
+                            if (tien.Length == 0 && !mauCoSua.Contains(Path.GetFileNameWithoutExtension(tenTep)) && FrxDaSua(thuMucDich, tenTep, frxChuan)) continue;
+                            Directory.CreateDirectory(thuMucDich);
                             File.Copy(nguon, dich, overwrite: false);
-                            baming[khoa] = hashGoc; biDoiGhiNho = true; soChep++;
+                            ghiNho[khoa] = hashGoc; biDoiGhiNho = true; soChep++;
                             continue;
                         }
                         var hashDich = Hash(dich);
                         if (hashDich == hashGoc)
                         {   // đích = mẫu gốc: chỉ bù ghi nhớ
-                            if (!baming.TryGetValue(khoa, out var hashSo) || hashSo != hashGoc)
-                            { baming[khoa] = hashGoc; biDoiGhiNho = true; }
+                            if (!ghiNho.TryGetValue(khoa, out var hashDaNho) || hashDaNho != hashGoc)
+                            { ghiNho[khoa] = hashGoc; biDoiGhiNho = true; }
                             continue;
                         }
                         // Khác hash: đè chỉ khi đích khớp ghi nhớ hoặc một bản chuẩn cũ.
-                        var suaTayHoacUser = !(baming.TryGetValue(khoa, out var baseLine) && baseLine == hashDich)
-                            && !(banOdinh.TryGetValue(khoa, out var baseOld) && baseOld.Contains(hashDich));
-                        if (suaTayHoacUser) continue;   // chỉnh tay → giữ nguyên
+                        var suaTay = !(ghiNho.TryGetValue(khoa, out var hashGhiNho) && hashGhiNho == hashDich)
+                            && !(banChuanCu.TryGetValue(khoa, out var banCu) && banCu.Contains(hashDich));
+                        if (suaTay) continue;   // chỉnh tay → giữ nguyên
                         File.Copy(nguon, dich, overwrite: true);
-                        baming[khoa] = hashGoc; biDoiGhiNho = true; soChep++;
+                        ghiNho[khoa] = hashGoc; biDoiGhiNho = true; soChep++;
                         soCapNhat++;
                     }
                     catch { /* bỏ qua một file: không làm PrinterServer hỏng vì mẫu chuẩn */ }
                 }
             }
-            if (biDoiGhiNho) GhiBangHash(taptin, baming);
+            if (biDoiGhiNho) GhiBangHash(tepGhiNho, ghiNho);
         }
         catch { /* thư mục sai/không truy cập được → bỏ qua, vẫn chạy bình thường */ }
         return soChep;

@@ -195,13 +195,13 @@ public sealed class NorneTraPrinter
             float caoMa = hienChu ? h - font.Spacing : h;
             var mt = new MultiFormatWriter().encode(noiDung, dang, 0, 0,
                 new Dictionary<EncodeHintType, object> { [EncodeHintType.MARGIN] = 0, [EncodeHintType.CHARACTER_SET] = "UTF-8" });
-            float o1 = Math.Min(w / mt.Width, kieu == "qr" ? caoMa / mt.Height : float.MaxValue);
-            float oy = kieu == "qr" ? o1 : caoMa / mt.Height;
-            float x0 = x + (w - mt.Width * o1) / 2;
+            float oNgang = Math.Min(w / mt.Width, kieu == "qr" ? caoMa / mt.Height : float.MaxValue);
+            float oDoc = kieu == "qr" ? oNgang : caoMa / mt.Height;
+            float x0 = x + (w - mt.Width * oNgang) / 2;
             using var son = new SKPaint { Color = SKColors.Black, IsAntialias = false };
             for (int j = 0; j < mt.Height; j++)
                 for (int i = 0; i < mt.Width; i++)
-                    if (mt[i, j]) cv.DrawRect(x0 + i * o1, y + j * oy, o1, oy, son);
+                    if (mt[i, j]) cv.DrawRect(x0 + i * oNgang, y + j * oDoc, oNgang, oDoc, son);
             if (hienChu) cv.DrawText(noiDung, x + w / 2, y + caoMa - font.Metrics.Ascent, SKTextAlign.Center, font, son);
         }
 
@@ -289,7 +289,7 @@ public sealed class NorneTraPrinter
             return TinhNut(DocNut(bt, ref vt));
         }
 
-        // Nút: chuỗi nguyên tử, Chuoi (chuỗi trong nháy) hoặc danh sách.
+        // Nút: chuỗi nguyên tử, ChuoiNhay (chuỗi trong nháy) hoặc danh sách.
         private sealed record ChuoiNhay(string S);
 
         private static object DocNut(string s, ref int vt)

@@ -24,8 +24,8 @@ public static class ConnectionProtector
     public static string Protect(string plain, bool currentUserOnly = false)
     {
         if (string.IsNullOrEmpty(plain)) return "";
-        byte[] buong = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), DpapiEntropy, Scope(currentUserOnly));
-        return Convert.ToBase64String(buong);
+        byte[] maHoa = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), DpapiEntropy, Scope(currentUserOnly));
+        return Convert.ToBase64String(maHoa);
     }
 
     /// <summary>Giải mã ConnProtected do chính app này ghi (DPAPI). Khác [ImportDecrypt] (mã ngoài).</summary>
@@ -162,10 +162,10 @@ public static class ConnectionProtector
 
         if (key.Length != 32)
         {
-            int dodai = key.Length;
+            int doDai = key.Length;
             CryptographicOperations.ZeroMemory(key);
             key = Array.Empty<byte>();
-            loi = $"Key lấy từ {thoTuDau} dài {dodai} byte, phải là 32 byte " +
+            loi = $"Key lấy từ {thoTuDau} dài {doDai} byte, phải là 32 byte " +
                   "(trùng Crypto:ConnectionStringKey của web).";
             return false;
         }

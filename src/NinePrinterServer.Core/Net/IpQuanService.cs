@@ -97,11 +97,11 @@ public sealed class IpQuanService : IDisposable
             lock (_khoaCanh)
             {
                 if (_cts == null || _cts.IsCancellationRequested) return;
-                var chetHan = _vong?.IsCompleted ?? true;
-                var treTre = (DateTime.Now - _nhipCuoi).TotalSeconds > _opt.IpWatchdogGiay;
-                if (!chetHan && !treTre) return;
+                var daDung = _vong?.IsCompleted ?? true;
+                var matNhip = (DateTime.Now - _nhipCuoi).TotalSeconds > _opt.IpWatchdogGiay;
+                if (!daDung && !matNhip) return;
 
-                Log?.Invoke(chetHan
+                Log?.Invoke(daDung
                     ? "Vòng theo dõi IP đã dừng bất thường — đang dựng lại."
                     : $"Vòng theo dõi IP không có nhịp quá {_opt.IpWatchdogGiay}s — đang dựng lại.");
                 var ctsCu = _cts;
